@@ -1,0 +1,26 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace FtpComLib
+{
+    // =========================================================================
+    // File Info Interface (used in list results)
+    // =========================================================================
+
+    [Guid("B1000001-CAFE-CAFE-CAFE-CAFECAFECAFE")]
+    [InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    [ComVisible(true)]
+    public interface IFtpFileInfo
+    {
+        /// <summary>
+        /// Size uses double for the same COM reason as the directory entry interface.
+        /// </summary>
+        [DispId(1)] string Name { get; }
+        [DispId(2)] double Size { get; }
+        [DispId(3)] string LastModified { get; }
+        [DispId(4)] bool IsDirectory { get; }
+        [DispId(5)] string Permissions { get; }
+        [DispId(6)] string Owner { get; }
+        [DispId(7)] string Group { get; }
+    }
+}
