@@ -3,57 +3,6 @@ using System.Runtime.InteropServices;
 
 namespace FtpComLib
 {
-    // ─── Interfaces ──────────────────────────────────────────────────────────
-
-    [ComVisible(true)]
-    [Guid("A1000002-CAFE-CAFE-CAFE-CAFECAFECAFE")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [CLSCompliant(false)]
-    public interface IFtpResult
-    {
-        /// <summary>
-        /// Each DispId fixes the slot script clients bind to; renumbering or reordering the members
-        /// breaks registered callers.
-        /// </summary>
-        [DispId(1)] bool Success { get; }
-        [DispId(2)] int StatusCode { get; }
-        [DispId(3)] string Message { get; }
-    }
-
-    [ComVisible(true)]
-    [Guid("A1000004-CAFE-CAFE-CAFE-CAFECAFECAFE")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    public interface IFtpDirectoryEntry
-    {
-        [DispId(1)] string Name { get; }
-        /// <summary>
-        /// Size is a double rather than a long, so script clients can read it as a plain number;
-        /// past 2^53 bytes it loses precision.
-        /// </summary>
-        [DispId(2)] double Size { get; }
-        [DispId(3)] string AlterName { get; }
-        [DispId(4)] bool IsDirectory { get; }
-        [DispId(5)] string CreateDate { get; }
-        [DispId(6)] string LastAccess { get; }
-        [DispId(7)] string LastWrite { get; }
-        [DispId(8)] string Attributes { get; }
-    }
-
-    [ComVisible(true)]
-    [Guid("A1000005-CAFE-CAFE-CAFE-CAFECAFECAFE")]
-    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [CLSCompliant(false)]
-    public interface IFtpFileInfo
-    {
-        [DispId(1)] string Name { get; }
-        [DispId(2)] double Size { get; }
-        [DispId(3)] bool IsDirectory { get; }
-        [DispId(4)] string LastModified { get; }
-        [DispId(5)] string Permissions { get; }
-        [DispId(6)] string Owner { get; }
-        [DispId(7)] string Group { get; }
-    }
-
     // ─── Model classes ────────────────────────────────────────────────────────
 
     [ComVisible(true)]
