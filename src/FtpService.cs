@@ -41,6 +41,7 @@ namespace FtpComLib
         private StreamReader _reader;
         private StreamWriter _writer;
         private bool      _connected;
+        private TcpListener _dataListener;
 
         private string _currentDirectory   = "/";
         private string _lastMessage        = "";
@@ -681,22 +682,28 @@ namespace FtpComLib
             }
             else
             {
-                var listener  = new TcpListener(IPAddress.Any, 0);
+                _dataListener?.Stop();
+                var listener  = _dataListener = new TcpListener(IPAddress.Any, 0);
                 listener.Start(1);
                 var localEp   = (IPEndPoint)listener.LocalEndpoint;
                 var localPort = localEp.Port;
-                var localIp   = GetLocalIp().Replace('.', ',');
+                var localIp   = ((IPEndPoint)_client.Client.LocalEndPoint).Address.MapToIPv4().ToString().Replace('.', ',');
 
                 Cmd("PORT " + localIp + "," + (localPort / 256) + "," + (localPort % 256));
 
-                var dataClient = listener.AcceptTcpClient();
-                listener.Stop();
-                return dataClient;
+                // The server connects after the transfer command: GetDataStream accepts it then.
+                return null;
             }
         }
 
         private Stream GetDataStream(TcpClient dataClient)
         {
+            if (dataClient == null)
+            {
+                dataClient = _dataListener.AcceptTcpClient();
+                _dataListener.Stop();
+            }
+
             if (_cfg.EncryptionEnum == FtpEncryption.None)
                 return dataClient.GetStream();
 
@@ -796,22 +803,6 @@ namespace FtpComLib
             OnError?.Invoke(op, code, msg);
 
         // ── Utilities ─────────────────────────────────────────────────────────
-
-        private static string GetLocalIp()
-        {
-            try
-            {
-                using (var s = new System.Net.Sockets.Socket(
-                    System.Net.Sockets.AddressFamily.InterNetwork,
-                    System.Net.Sockets.SocketType.Dgram, 0))
-                {
-                    // No packet is sent — Connect() on UDP just sets the default destination.
-                    s.Connect("8.8.8.8", 80);
-                    return ((IPEndPoint)s.LocalEndPoint).Address.ToString();
-                }
-            }
-            catch { return "127.0.0.1"; }
-        }
 
         private static string GetFileName(string path)
         {

@@ -385,5 +385,22 @@ namespace FtpComLib.Tests
             Assert.Equal(bytes.Length, svc.ProgressTotalBytes);
             Assert.Equal(100, svc.ProgressPercent);
         }
+
+        // ── 15. active mode ───────────────────────────────────────────────────
+
+        [Fact]
+        public void ActiveMode_ListsUploadsAndDownloadsOverPort()
+        {
+            var remote = _ftp.Folder("active", out var local);
+            var svc    = Connected(passive: false);
+
+            Assert.True(svc.UploadFile(_ftp.LocalFile("active bytes"), remote + "/a.txt").Success);
+            Assert.Equal("active bytes", File.ReadAllText(Path.Combine(local, "a.txt")));
+            Assert.Equal(new[] { "a.txt" }, Names(svc.ListDirectory(remote)));
+            var target = _ftp.LocalFile();
+            Assert.True(svc.DownloadFile(remote + "/a.txt", target).Success);
+            Assert.Equal("active bytes", File.ReadAllText(target));
+            Assert.Contains(">> PORT 127,0,0,1,", svc.GetSessionLog());
+        }
     }
 }
