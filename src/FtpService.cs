@@ -407,6 +407,11 @@ namespace FtpComLib
                     FireError("DownloadFile", -1, ex.Message);
                     return FtpResult.Fail(ex.Message, -1);
                 }
+                finally
+                {
+                    // Back to binary, as Connect left it: SIZE is refused in ASCII mode.
+                    if (mode == FtpTransferMode.Ascii) SetType(FtpTransferMode.Binary);
+                }
             }
         }
 
@@ -456,6 +461,11 @@ namespace FtpComLib
                 {
                     FireError("UploadFile", -1, ex.Message);
                     return FtpResult.Fail(ex.Message, -1);
+                }
+                finally
+                {
+                    // Back to binary, as Connect left it: SIZE is refused in ASCII mode.
+                    if (mode == FtpTransferMode.Ascii) SetType(FtpTransferMode.Binary);
                 }
             }
         }

@@ -279,6 +279,17 @@ namespace FtpComLib.Tests
             Assert.False(File.Exists(Path.Combine(local, "m.txt")));
         }
 
+        [Fact]
+        public void AsciiTransfer_LeavesTheSessionOnBinaryForSize()
+        {
+            var remote = _ftp.Folder("ascii", out var local);
+            var svc    = Connected();
+
+            Assert.True(svc.UploadFileAscii(_ftp.LocalFile("one\r\ntwo\r\n"), remote + "/a.txt").Success);
+            Assert.True(svc.FileExists(remote + "/a.txt"));
+            Assert.Equal(new FileInfo(Path.Combine(local, "a.txt")).Length, svc.GetFileSize(remote + "/a.txt"));
+        }
+
         // ── 10. remote files ──────────────────────────────────────────────────
 
         [Fact]
