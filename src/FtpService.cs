@@ -162,7 +162,7 @@ namespace FtpComLib
                 {
                     try { Cmd("QUIT"); } catch { }
                 }
-                CleanupConn(false);
+                CleanupConn(_connected);
             }
         }
 

@@ -78,6 +78,20 @@ namespace FtpComLib.Tests
         }
 
         [Fact]
+        public void Disconnect_RaisesOnDisconnectedOnce()
+        {
+            var svc   = Connected();
+            var fired = 0;
+            svc.OnDisconnected += () => fired++;
+
+            svc.Disconnect();
+            Assert.Equal(1, fired);
+            Assert.False(svc.IsConnected);
+            svc.Disconnect();
+            Assert.Equal(1, fired);
+        }
+
+        [Fact]
         public void Connect_FailsOnWrongPasswordEmptyHostAndClosedPort()
         {
             var wrong = _ftp.Service();
