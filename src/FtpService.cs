@@ -388,6 +388,7 @@ namespace FtpComLib
             lock (_lock)
             {
                 CheckConn();
+                var transferOpen = false;
                 try
                 {
                     SetType(mode);
@@ -402,6 +403,7 @@ namespace FtpComLib
                         var transferResp = Cmd("RETR " + remotePath);
                         if (transferResp.Code != 125 && transferResp.Code != 150)
                             return FtpResult.Fail(transferResp.Msg, transferResp.Code);
+                        transferOpen = true;
 
                         var fileMode = resumeOffset > 0 ? FileMode.Append : FileMode.Create;
                         using (var dataStream = GetDataStream(dataClient))
@@ -409,6 +411,7 @@ namespace FtpComLib
                             CopyWithProgress(dataStream, outStream, GetFileName(remotePath));
                     }
 
+                    transferOpen = false;
                     var completeResp = ReadResp();
                     return completeResp.Code == 226
                         ? FtpResult.Ok("Downloaded " + remotePath, 226)
@@ -416,6 +419,8 @@ namespace FtpComLib
                 }
                 catch (Exception ex)
                 {
+                    // The server still ends the transfer with a reply: read it to stay in step.
+                    if (transferOpen) try { ReadResp(); } catch { }
                     FireError("DownloadFile", -1, ex.Message);
                     return FtpResult.Fail(ex.Message, -1);
                 }
@@ -445,6 +450,7 @@ namespace FtpComLib
             lock (_lock)
             {
                 CheckConn();
+                var transferOpen = false;
                 try
                 {
                     SetType(mode);
@@ -458,12 +464,14 @@ namespace FtpComLib
                         var transferResp = Cmd(uploadVerb);
                         if (transferResp.Code != 125 && transferResp.Code != 150)
                             return FtpResult.Fail(transferResp.Msg, transferResp.Code);
+                        transferOpen = true;
 
                         using (var dataStream = GetDataStream(dataClient))
                         using (var inStream   = new FileStream(localPath, FileMode.Open, FileAccess.Read))
                             CopyWithProgress(inStream, dataStream, GetFileName(localPath));
                     }
 
+                    transferOpen = false;
                     var completeResp = ReadResp();
                     return completeResp.Code == 226
                         ? FtpResult.Ok("Uploaded " + localPath, 226)
@@ -471,6 +479,8 @@ namespace FtpComLib
                 }
                 catch (Exception ex)
                 {
+                    // The server still ends the transfer with a reply: read it to stay in step.
+                    if (transferOpen) try { ReadResp(); } catch { }
                     FireError("UploadFile", -1, ex.Message);
                     return FtpResult.Fail(ex.Message, -1);
                 }

@@ -271,6 +271,10 @@ namespace FtpComLib.Tests
             var missing = svc.DownloadFile(remote + "/none.bin", target);
             Assert.False(missing.Success);
             Assert.Equal(550, missing.StatusCode);
+
+            // A local file that can't be written fails alone: the next reply stays in step.
+            Assert.False(svc.DownloadFile(remote + "/data.bin", Path.Combine(local, "no-folder", "x.bin")).Success);
+            Assert.Equal(new[] { 5000.0, 8.0 }, new[] { svc.GetFileSize(remote + "/data.bin"), svc.GetFileSize(remote + "/text.txt") });
         }
 
         // ── 9. upload ─────────────────────────────────────────────────────────
@@ -291,6 +295,11 @@ namespace FtpComLib.Tests
 
             Assert.False(svc.UploadFile(_ftp.LocalFile(), remote + "/m.txt").Success);
             Assert.False(File.Exists(Path.Combine(local, "m.txt")));
+
+            // A local file that another program holds fails alone: the next reply stays in step.
+            using (new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.False(svc.UploadFile(source, remote + "/h.txt").Success);
+            Assert.Equal(new[] { 12.0, 5.0 }, new[] { svc.GetFileSize(remote + "/u.txt"), svc.GetFileSize(remote + "/a.txt") });
         }
 
         [Fact]
