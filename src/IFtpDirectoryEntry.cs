@@ -12,12 +12,12 @@ namespace FtpComLib
     [ComVisible(true)]
     public interface IFtpDirectoryEntry
     {
+        [DispId(1)] string Name { get; }
+        [DispId(2)] string AlterName { get; }
         /// <summary>
         /// Size is a double because COM late-bound clients lack a 64-bit integer, and a double
         /// holds whole byte counts exactly up to 2^53.
         /// </summary>
-        [DispId(1)] string Name { get; }
-        [DispId(2)] string AlterName { get; }
         [DispId(3)] double Size { get; }
         /// <summary>
         /// Dates are passed as strings, so their format is set by the implementation, not by this

@@ -12,10 +12,10 @@ namespace FtpComLib
     [ComVisible(true)]
     public interface IFtpFileInfo
     {
+        [DispId(1)] string Name { get; }
         /// <summary>
         /// Size uses double for the same COM reason as the directory entry interface.
         /// </summary>
-        [DispId(1)] string Name { get; }
         [DispId(2)] double Size { get; }
         [DispId(3)] string LastModified { get; }
         [DispId(4)] bool IsDirectory { get; }
