@@ -392,8 +392,8 @@ namespace FtpComLib
                 try
                 {
                     SetType(mode);
-                    var fileSizeVal = InternalGetFileSize(remotePath);
-                    ResetProgress(fileSizeVal);
+                    var totalSize = InternalGetFileSize(remotePath);
+                    ResetProgress(totalSize);
 
                     if (resumeOffset > 0)
                         Cmd("REST " + (long)resumeOffset);
@@ -460,8 +460,8 @@ namespace FtpComLib
 
                     using (var dataClient = OpenDataConn())
                     {
-                        var uploadVerb = append ? "APPE " + remotePath : "STOR " + remotePath;
-                        var transferResp = Cmd(uploadVerb);
+                        var uploadCommand = append ? "APPE " + remotePath : "STOR " + remotePath;
+                        var transferResp = Cmd(uploadCommand);
                         if (transferResp.Code != 125 && transferResp.Code != 150)
                             return FtpResult.Fail(transferResp.Msg, transferResp.Code);
                         transferOpen = true;
@@ -717,8 +717,7 @@ namespace FtpComLib
                 _dataListener?.Stop();
                 var listener  = _dataListener = new TcpListener(IPAddress.Any, 0);
                 listener.Start(1);
-                var localEp   = (IPEndPoint)listener.LocalEndpoint;
-                var localPort = localEp.Port;
+                var localPort = ((IPEndPoint)listener.LocalEndpoint).Port;
                 var localIp   = ((IPEndPoint)_client.Client.LocalEndPoint).Address.MapToIPv4().ToString().Replace('.', ',');
 
                 Cmd("PORT " + localIp + "," + (localPort / 256) + "," + (localPort % 256));
@@ -1098,7 +1097,7 @@ namespace FtpComLib
 
         private static string CrackUnixAttributes(string perms)
         {
-            if (string.IsNullOrEmpty(perms) || perms.Length < 1)
+            if (string.IsNullOrEmpty(perms))
                 return "N";
 
             var attr = new StringBuilder(4);
