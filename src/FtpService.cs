@@ -108,20 +108,14 @@ namespace FtpComLib
                     // Read server greeting
                     var greet = ReadResp();
                     if (greet.Code != 220)
-                    {
-                        CleanupConn(false);
                         return FtpResult.Fail("Unexpected greeting: " + greet.Msg, greet.Code);
-                    }
 
                     // Explicit TLS: AUTH TLS upgrade before USER
                     if (_cfg.EncryptionEnum == FtpEncryption.Explicit)
                     {
                         var tlsResp = Cmd("AUTH TLS");
                         if (tlsResp.Code != 234)
-                        {
-                            CleanupConn(false);
                             return FtpResult.Fail("AUTH TLS rejected: " + tlsResp.Msg, tlsResp.Code);
-                        }
 
                         _control = NegotiateTls(_control);
                         SetupReaderWriter();
@@ -135,16 +129,10 @@ namespace FtpComLib
                     {
                         var passResp = Cmd("PASS " + _cfg.Password);
                         if (passResp.Code != 230)
-                        {
-                            CleanupConn(false);
                             return FtpResult.Fail("Login failed: " + passResp.Msg, passResp.Code);
-                        }
                     }
                     else if (userResp.Code != 230)
-                    {
-                        CleanupConn(false);
                         return FtpResult.Fail("USER command failed: " + userResp.Msg, userResp.Code);
-                    }
 
                     // Always pin transfer type to binary — TYPE A would corrupt .exe/.bin/.zip
                     Cmd("TYPE I");
@@ -162,6 +150,11 @@ namespace FtpComLib
                     CleanupConn(false);
                     FireError("Connect", -1, ex.Message);
                     return FtpResult.Fail(ex.Message, -1);
+                }
+                finally
+                {
+                    // A Connect that ends without a session closes the control connection.
+                    if (!_connected) CleanupConn(false);
                 }
             }
         }
